@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using TbtDeviceAdapter;
 using ThunderboltDesktopDeviceAdapter;
 using Xunit;
@@ -54,13 +55,17 @@ namespace ThunderboltDesktopDeviceAdapter.Tests
         }
 
         [Fact]
-        public void CreateAdapter_OpensAPresentDevice_AndCountsItsReferences()
+        public void CreateAdapter_OpensAPresentDevice_CountsItsReferences_AndTellsItsRemoval()
         {
             IDeviceAdapter adapter = new DesktopDeviceAdaptersFactory(TbtClass).CreateAdapter(FirstPath, "TBT", "PCI bus 5");
+            var removed = new SemaphoreSlim(0);
+            adapter.DeviceRemoved += (sender, e) => removed.Release();
 
             Assert.Equal(OpenStatus.STATUS_TBT_SUCCESS, adapter.Open());
             Assert.Equal(OpenStatus.STATUS_TBT_SUCCESS, adapter.Open());
             Assert.Equal(2, adapter.GetRefCount());
+            Plug(Second, Other);
+            Assert.True(removed.Wait(Timeout));
             adapter.Close();
             Assert.Equal(1, adapter.GetRefCount());
             adapter.Close();
@@ -80,7 +85,7 @@ namespace ThunderboltDesktopDeviceAdapter.Tests
         }
 
         [Fact]
-        public void IoControl_SendsABufferAndGetsItBack_OpeningTheDeviceForTheCall()
+        public void IoControl_SendsABufferAndGetsItBack_OpeningTheDeviceForTheCall_AlsoFromTwoThreadsAtOnce()
         {
             IDeviceAdapter adapter = new DesktopDeviceAdaptersFactory(TbtClass).CreateAdapter(FirstPath, "TBT", "PCI bus 5");
             byte[] request = { 1, 2, 3, 4 }, reply = new byte[4];
@@ -93,6 +98,16 @@ namespace ThunderboltDesktopDeviceAdapter.Tests
             Assert.Equal(0, adapter.GetRefCount());
             Marshal.FreeHGlobal(inBuffer);
             Marshal.FreeHGlobal(outBuffer);
+
+            // Two threads calling at once, while the adapter is not yet open: every call reaches the device
+            var ready = new Barrier(2);
+            var calls = Enumerable.Range(0, 2).Select(_ => Task.Run(() =>
+            {
+                ready.SignalAndWait();
+                return Enumerable.Range(0, 500).All(call => adapter.IoControl(new IoctlCode(0x222000), IntPtr.Zero, 0, IntPtr.Zero, 0));
+            })).ToArray();
+            Assert.All(calls, call => Assert.True(call.Result));
+            Assert.Equal(0, adapter.GetRefCount());
         }
 
         [Fact]
@@ -116,9 +131,13 @@ namespace ThunderboltDesktopDeviceAdapter.Tests
             Plug(Other);
             Next(later);
             Assert.True(removed.Wait(Timeout));
+            // The reference still held opens the device again once it is back
+            Assert.False(adapter.IoControl(new IoctlCode(0x222000), IntPtr.Zero, 0, IntPtr.Zero, 0));
             Plug(First, Other);
             Next(later);
             Assert.True(added.Wait(Timeout));
+            Assert.True(adapter.IoControl(new IoctlCode(0x222000), IntPtr.Zero, 0, IntPtr.Zero, 0));
+            Assert.Equal(1, adapter.GetRefCount());
 
             adapter.Close();
             adapter.Dispose();
@@ -136,12 +155,23 @@ namespace ThunderboltDesktopDeviceAdapter.Tests
             var events = new BlockingCollection<CmNotifyEventDataDeviceInterface>();
             var watcher = new DesktopDeviceInterfaceEventWatcher(TbtClass);
             watcher.DeviceInterfaceEvent += (sender, e) => events.Add(e);
+            watcher.DeviceInterfaceEvent += (sender, e) => { };
 
             Plug(First, Other);
             var removal = Next(events);
             Plug(First, Second, Other);
             var arrival = Next(events);
             watcher.Dispose();
+
+            // Nothing comes after Dispose: the stand-in calls back in the order of registration
+            var later = new BlockingCollection<CmNotifyEventDataDeviceInterface>();
+            var laterWatcher = new DesktopDeviceInterfaceEventWatcher(TbtClass);
+            laterWatcher.DeviceInterfaceEvent += (sender, e) => later.Add(e);
+            Plug(First, Other);
+            Next(later);
+            laterWatcher.Dispose();
+            watcher.Dispose();
+            Assert.Empty(events);
 
             Assert.Equal(CM_NOTIFY_ACTION.CM_NOTIFY_ACTION_DEVICEINTERFACEREMOVAL, removal.action);
             Assert.Equal(CM_NOTIFY_ACTION.CM_NOTIFY_ACTION_DEVICEINTERFACEARRIVAL, arrival.action);

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Diagnostics;
 using System.Threading;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
@@ -110,9 +111,11 @@ namespace ThunderboltDesktopDeviceAdapter
         /// This method opens up a handle to the underlying TBT device and increments the reference count for this instance of TBT Device Adapter.
         /// </summary>
         /// <returns>Status of the open operation</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public override OpenStatus Open()
         {
-            if (Interlocked.Increment(ref m_refCount) == 1)
+            // Open the device for the first reference, or again once its removal has closed it
+            if (Interlocked.Increment(ref m_refCount) == 1 || m_fileHandle == null || m_fileHandle.IsInvalid)
             {
                 m_fileHandle = NativeMethods.SafeCreateFile(m_devicePath,
                                                             NativeMethods.CreateFile.GENERIC_READ_WRITE,
@@ -154,6 +157,7 @@ namespace ThunderboltDesktopDeviceAdapter
         /// <returns> 
         /// Always true
         /// </returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public override bool Close()
         {
             if (Interlocked.Decrement(ref m_refCount) == 0)
@@ -318,7 +322,7 @@ namespace ThunderboltDesktopDeviceAdapter
                     return false;
                 }
 
-                IntPtr ptrDeviceInstanceId = Marshal.AllocHGlobal((RequiredSize * Marshal.SizeOf<char>()) + 64);
+                IntPtr ptrDeviceInstanceId = Marshal.AllocHGlobal((RequiredSize * Marshal.SystemDefaultCharSize) + 64);
 
                 if (NativeMethods.SafeSetupDiGetDeviceInstanceId(hDevInfo, ref deviceInfoData, ptrDeviceInstanceId, RequiredSize, out RequiredSize))
                 {
@@ -343,7 +347,7 @@ namespace ThunderboltDesktopDeviceAdapter
             string modifiedInstanceId = m_deviceInstanceId.Replace(@"\", @"#");
 
             CmNotifyEventDataDeviceInterface EventData = e as CmNotifyEventDataDeviceInterface;
-            if (EventData.symbolicLink.Contains(modifiedInstanceId))
+            if (EventData.symbolicLink.Contains(modifiedInstanceId, StringComparison.OrdinalIgnoreCase))
             {
                 switch (EventData.action)
                 {

@@ -39,7 +39,7 @@ namespace ThunderboltDesktopDeviceAdapter
         /// <returns>TBT Device Adapter.</returns>
         public IDeviceAdapter CreateAdapter(string devicePath, string driverName, string deviceLocation)
         {
-            return new DesktopDeviceAdapter(devicePath, driverName, deviceLocation);
+            return new DesktopDeviceAdapter(devicePath, driverName, deviceLocation, m_classGuid);
         }
         private string GetDeviceProperty(IntPtr handle, UInt32 propertyId, ref SP_DEVINFO_DATA deviceInfoData)
         {

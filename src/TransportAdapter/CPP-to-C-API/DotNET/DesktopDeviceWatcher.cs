@@ -82,8 +82,13 @@ namespace ThunderboltDesktopDeviceAdapter
 
         public void Dispose()
         {
-            UnregisterDevicePnpNotification();
+            if (m_eventHandlesCount > 0)
+            {
+                m_eventHandlesCount = 1;    // One native registration serves all subscribed handlers
+                UnregisterDevicePnpNotification();
+            }
             Marshal.FreeHGlobal(m_filter);
+            m_filter = IntPtr.Zero;
         }
 
         protected bool RegisterDevicePnpNotification()
