@@ -130,8 +130,6 @@ namespace ThunderboltDesktopDeviceAdapter
                     continue;
                 }
 
-                SP_DEVICE_INTERFACE_DETAIL_DATA detailData = (SP_DEVICE_INTERFACE_DETAIL_DATA)Marshal.PtrToStructure(detailDataBuffer, typeof(SP_DEVICE_INTERFACE_DETAIL_DATA));
-
                 IntPtr pdevicePath;
                 if (IntPtr.Size == 4)
                 {

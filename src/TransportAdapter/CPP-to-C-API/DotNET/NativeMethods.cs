@@ -92,14 +92,6 @@ namespace ThunderboltDesktopDeviceAdapter
         public IntPtr Reserved;
     }
 
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
-    internal struct SP_DEVICE_INTERFACE_DETAIL_DATA
-    {
-        public int cbSize;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 1)]
-        public string DevicePath;       // TCHAR DevicePath[ANYSIZE_ARRAY]
-    }
-
     // CM_NOTIFY_FILTER of FilterType CM_NOTIFY_FILTER_TYPE_DEVICEINTERFACE
     [StructLayout(LayoutKind.Sequential, Size = 416)]
     internal struct CM_NOTIFY_FILTER_DeviceInterface
