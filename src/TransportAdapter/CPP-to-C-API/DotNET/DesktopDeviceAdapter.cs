@@ -293,7 +293,7 @@ namespace ThunderboltDesktopDeviceAdapter
             {
                 IntPtr hDevInfo = NativeMethods.SafeSetupDiCreateDeviceInfoList(IntPtr.Zero, IntPtr.Zero);
 
-                if (hDevInfo == IntPtr.Zero || hDevInfo == new IntPtr(-1))
+                if (hDevInfo == IntPtr.Zero || hDevInfo == NativeMethods.INVALID_HANDLE_VALUE)
                 {
                     return false;
                 }
