@@ -129,7 +129,7 @@ namespace ThunderboltDesktopDeviceAdapter
         private byte[] GetEventVariableLengthData<T>(IntPtr EventData, Int32 EventDataSize)
         {
             int structSize = Marshal.SizeOf<T>();
-            int dataPendingSize = ((int)(EventDataSize - structSize));
+            int dataPendingSize = EventDataSize - structSize;
 
             if (dataPendingSize <= 0)
             {
@@ -139,7 +139,7 @@ namespace ThunderboltDesktopDeviceAdapter
             // The event data ends with variable length data, so copy everything that follows the fixed size structure
             byte[] pending = new byte[dataPendingSize];
 
-            Marshal.Copy(new IntPtr((long)EventData + structSize), pending, 0, dataPendingSize);
+            Marshal.Copy(EventData + structSize, pending, 0, dataPendingSize);
 
             return pending;
         }
