@@ -208,7 +208,7 @@ namespace ThunderboltDesktopDeviceAdapter.Tests
 
             Assert.Equal(CM_NOTIFY_ACTION.CM_NOTIFY_ACTION_DEVICEINSTANCEREMOVED, removed.action);
             Assert.Equal(CM_NOTIFY_ACTION.CM_NOTIFY_ACTION_DEVICEINSTANCESTARTED, started.action);
-            Assert.Equal(FirstInstanceId, started.instnaceId.TrimEnd('\0'));
+            Assert.Equal(FirstInstanceId, started.instanceId.TrimEnd('\0'));
         }
     }
 }

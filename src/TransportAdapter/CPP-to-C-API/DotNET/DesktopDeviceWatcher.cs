@@ -184,7 +184,7 @@ namespace ThunderboltDesktopDeviceAdapter
             var v = GetEventVariableLengthData<CM_NOTIFY_EVENT_DATA_DEVICE_INSTANCE>(EventData, EventDataSize);
             if (v != null)
             {
-                notifyData.instnaceId = Encoding.Unicode.GetString(v);
+                notifyData.instanceId = Encoding.Unicode.GetString(v);
             }
 
             return notifyData;
@@ -308,6 +308,6 @@ namespace ThunderboltDesktopDeviceAdapter
     public class CmNotifyEventDataDeviceInstance : EventArgs
     {
         public CM_NOTIFY_ACTION action;
-        public string instnaceId;
+        public string instanceId;
     }
 }
